@@ -11,7 +11,7 @@ namespace GSnap {
         /// <summary>
         /// A default CreateParams gives a hidden window that exists only to receive WM_HOTKEY.
         /// </summary>
-        public HotkeyWindow() { CreateHandle(new CreateParams()); }
+        public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
 
         public bool Register(int id, Keys hotkey) {
             // MOD_NOREPEAT stops a held key from firing repeatedly; the low 16 bits of Keys are
@@ -37,6 +37,11 @@ namespace GSnap {
             base.WndProc(ref m);
         }
 
-        public void Dispose() { UnregisterAll(); DestroyHandle(); }
+        public void Dispose() {
+            UnregisterAll();
+            // Mono's X11 driver throws InvalidCastException when destroying a window that no
+            // control owns; the window then ends with the process.
+            try { DestroyHandle(); } catch (InvalidCastException) {}
+        }
     }
 }

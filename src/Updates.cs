@@ -32,7 +32,7 @@ namespace GSnap {
                     // OR-ing keeps existing protocols while adding TLS 1.2, which .NET 4.5 does
                     // not enable by default.
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                    var req = (HttpWebRequest)WebRequest.Create(ManifestUrl);
+                    var req = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("GSNAP_UPDATE_URL") ?? ManifestUrl);
                     req.UserAgent = "gsnap/" + Current + " (Windows)";
                     req.Timeout = 15000;
                     // Bypasses caches so a newly published version is seen at once.
