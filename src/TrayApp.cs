@@ -413,7 +413,8 @@ namespace GSnap {
       // The Bitmap copy is made because Image.FromStream needs its stream kept open, and this one
       // is disposed on return.
       using (var ms = new MemoryStream(bytes, imgOff, imgSize))
-        return new Bitmap(Image.FromStream(ms));
+      using (Image frame = Image.FromStream(ms))
+        return new Bitmap(frame);
     }
   }
 }
