@@ -59,7 +59,7 @@ namespace GSnap {
       save.Click += delegate {
         // DialogResult is set only after validation passes; closing any other way leaves it not
         // OK, and the tray discards the edits.
-        if (Validate2()) { DialogResult = DialogResult.OK; Close(); }
+        if (ValidateHotkeys()) { DialogResult = DialogResult.OK; Close(); }
       };
       var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill };
       // With right-to-left flow, the first control added ends up rightmost, so Cancel appears to
@@ -81,7 +81,7 @@ namespace GSnap {
     /// Rejects the same combination bound to two actions; empty boxes never conflict. Focus moves
     /// to the second box that uses it.
     /// </summary>
-    bool Validate2() {
+    bool ValidateHotkeys() {
       var used = new System.Collections.Generic.HashSet<Keys>();
       foreach (var b in new HotkeyBox[] { capture1, capture2, pastePath }) {
         if (b.Value != Keys.None && !used.Add(b.Value)) {
