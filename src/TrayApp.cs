@@ -75,7 +75,7 @@ namespace GSnap {
 
       // Other processes can trigger a capture by pulsing this named event.
       var evt = new EventWaitHandle(false, EventResetMode.AutoReset,
-                                    "gsnap.CaptureRequest");
+                                    Program.CaptureEventName);
       // The callback runs on a thread-pool thread, so Capture is posted to the UI context; the
       // wait never times out (-1) and re-arms after every pulse because executeOnlyOnce is false.
       ThreadPool.RegisterWaitForSingleObject(evt, delegate { ui.Post(delegate { Capture(); }, null); },
@@ -359,7 +359,7 @@ namespace GSnap {
     void OpenUpdate() {
       if (update == null) return;
       try {
-        System.Diagnostics.Process.Start(update.Download ?? update.Page ?? "https://garlano.net/gsnap");
+        System.Diagnostics.Process.Start(update.Download ?? update.Page ?? AboutForm.HomeUrl);
       } catch (Exception ex) { Program.Log(ex); }
     }
 
