@@ -14,9 +14,9 @@ namespace GSnap {
         public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
 
         public bool Register(int id, Keys hotkey) {
-            // MOD_NOREPEAT stops a held key from firing repeatedly; the low 16 bits of Keys are
-            // the virtual-key code.
-            bool ok = Native.RegisterHotKey(Handle, id, Hotkeys.Modifiers(hotkey) | Native.MOD_NOREPEAT, (uint)hotkey & 0xFFFF);
+            // MOD_NOREPEAT stops a held key from firing repeatedly; Keys.KeyCode masks off the
+            // modifier flags, leaving the virtual-key code.
+            bool ok = Native.RegisterHotKey(Handle, id, Hotkeys.Modifiers(hotkey) | Native.MOD_NOREPEAT, (uint)(hotkey & Keys.KeyCode));
             // Only ids registered successfully are kept, so UnregisterAll releases nothing it does
             // not own.
             if (ok) ids.Add(id);
