@@ -24,7 +24,7 @@ namespace GSnap {
 
         private static string KeyName(Keys c) {
             // D0..D9 are consecutive, so D7 minus D0 gives "7" rather than the enum name "D7".
-            if (c >= Keys.D0 && c <= Keys.D9) return ((int)c - (int)Keys.D0).ToString();
+            if (c >= Keys.D0 && c <= Keys.D9) return (c - Keys.D0).ToString();
             switch (c) {
                 case Keys.Snapshot: return "PrtScn";
                 case Keys.Oemplus: return "=";
